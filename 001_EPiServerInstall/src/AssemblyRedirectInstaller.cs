@@ -4,14 +4,14 @@ using System.Xml;
 using System.Collections;
 using System.Reflection;
 using System.Configuration.Install;
-using BradeZo.Win32;
+using ElektroPost.Win32;
 
 namespace EPiServer.Install
 {
 	/// <summary>
 	/// This class performs an Assembly Redirection of a strongly named assembly in the runtime config
 	/// </summary>
-	class AssemblyRedirectInstaller : Installer
+	public class AssemblyRedirectInstaller : Installer
 	{
 		private string _sourceFile;
 		private string _runtimeConfig;
@@ -47,7 +47,7 @@ namespace EPiServer.Install
 			{
 				// Without a public key token there is no identity to redirect, so nothing is
 				// written and rollback does nothing.
-				if( this._sourceAss.GetPublicKeyToken() == null )
+				if( this._sourceAss.GetPublicKeyToken() == null || this._sourceAss.GetPublicKeyToken().Length == 0 )
 				{
 					this.Context.LogMessage( string.Format("Skipping assembly redirect for {0} since it has no strong name", this._sourceAss.Name) );
 					return;

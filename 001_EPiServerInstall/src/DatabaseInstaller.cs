@@ -10,7 +10,7 @@ namespace EPiServer.Install
 	/// <summary>
 	/// Executes SQL commands
 	/// </summary>
-	class DatabaseInstaller : Installer, IDatabaseInstaller
+	public class DatabaseInstaller : Installer, IDatabaseInstaller
 	{
 		private const int EPISERVER_USER = 2;
 

@@ -15,7 +15,7 @@ namespace EPiServer.Install
 	/// <summary>
 	/// Runs the specefied .sql file against the database server
 	/// </summary>
-	class DatabaseScriptInstaller : Installer
+	public class DatabaseScriptInstaller : Installer
 	{
 		string _sqlFile;
 
@@ -193,17 +193,17 @@ namespace EPiServer.Install
 		/// <returns>A list of LeeLoos</returns>		
 		public static NameValueCollection[] ReadAllLeeLoo(ref string encryptionErrorSites) 
 		{
-			BradeZo.Win32.Metabase.IIsWebServer[] servers;
+			ElektroPost.Win32.Metabase.IIsWebServer[] servers;
 
 			ArrayList instances = new ArrayList();
-			servers = BradeZo.Win32.Metabase.IIsWebServer.List();
+			servers = ElektroPost.Win32.Metabase.IIsWebServer.List();
 
 			StringCollection doneSites = new StringCollection();
 			// The sites that fail to decrypt are collected as newline-and-tab separated paths, and
 			// a decryption failure on one site does not stop the scan of the others.
 			encryptionErrorSites = string.Empty;
 
-			foreach( BradeZo.Win32.Metabase.IIsWebServer web in servers )
+			foreach( ElektroPost.Win32.Metabase.IIsWebServer web in servers )
 			{
 				// retrieve the root site
 				string path;
@@ -227,11 +227,11 @@ namespace EPiServer.Install
 					encryptionErrorSites += "\n\t" + web.RootPath;
 				}
 
-				BradeZo.Win32.Metabase.IIsWebVirtualDir[] virtualDirs = web.ListVirtualDirectories();
+				ElektroPost.Win32.Metabase.IIsWebVirtualDir[] virtualDirs = web.ListVirtualDirectories();
 				if( virtualDirs == null )
 					continue;
 
-				foreach( BradeZo.Win32.Metabase.IIsWebVirtualDir dirs in virtualDirs )
+				foreach( ElektroPost.Win32.Metabase.IIsWebVirtualDir dirs in virtualDirs )
 				{
 					path = dirs.Path;
 					if( path == null )
@@ -306,7 +306,7 @@ namespace EPiServer.Install
 		/// <returns>A list of Gatlings</returns>
 		public static NameValueCollection[] ReadAllGatling()
 		{		
-			RegistryKey key = OpenKey("Software", "BradeZo", "EPiServer3"); 
+			RegistryKey key = OpenKey("Software", "ElektroPost", "EPiServer3"); 
 			if( key == null )
 				return null;
 
@@ -430,7 +430,7 @@ namespace EPiServer.Install
 		{
 			NameValueCollection hive = new NameValueCollection();
  
-			RegistryKey key = OpenKey( "Software", "BradeZo", "EPiServer3", instanceID.ToString() ); 
+			RegistryKey key = OpenKey( "Software", "ElektroPost", "EPiServer3", instanceID.ToString() ); 
 			try
 			{
 				string[] values;

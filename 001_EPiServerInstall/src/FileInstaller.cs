@@ -8,7 +8,7 @@ using System.Web;
 using System.Collections;
 using Microsoft.Win32;
 using EPiServer.BaseLibrary.IO;
-using BradeZo.Win32;
+using ElektroPost.Win32;
 
 namespace EPiServer.Install
 {
@@ -16,7 +16,7 @@ namespace EPiServer.Install
 	/// Takes care of backing up and restoring files within an installation process.
 	/// Can handle rollback and commit.
 	/// </summary>
-	class FileInstaller : Installer
+	public class FileInstaller : Installer
 	{
 		private const string moveFilePrefix = "removed_";
  

@@ -165,7 +165,7 @@ namespace EPiServer.Install
     /// AssemblyInstaller whose path is set only when Install runs. Before that, a strongly named
     /// DLL is copied and registered in the GAC.
     /// </summary>
-    class LazyAssemblyInstaller : AssemblyInstaller
+    public class LazyAssemblyInstaller : AssemblyInstaller
     {
         string _fileName;
         string _productName;
@@ -184,7 +184,7 @@ namespace EPiServer.Install
         {
             AssemblyName assemblyName = AssemblyName.GetAssemblyName(_fileName);
             // only gac assemblies that have been strongly signed
-            if (assemblyName.GetPublicKeyToken() != null && _fileName.ToLower().EndsWith(".dll"))
+            if (assemblyName.GetPublicKeyToken()?.Length > 0 && _fileName.ToLower().EndsWith(".dll"))
             {
                 // The .net 2.0 folders new installs is placed in
                 string folder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\EPiServer";
@@ -237,7 +237,7 @@ namespace EPiServer.Install
     ///    <add key="SomeService" value="EPiServerService"/>
     /// </appSettings>
     /// </summary>
-    class ServiceStatusInstaller : Installer
+    public class ServiceStatusInstaller : Installer
     {
         string _serviceName;
 
@@ -295,7 +295,7 @@ namespace EPiServer.Install
             {
                 if (sc != null)
                 {
-                    sc.Close();
+                    sc.Dispose();
                 }
             }
         }
@@ -320,7 +320,7 @@ namespace EPiServer.Install
             {
                 if (sc != null)
                 {
-                    sc.Close();
+                    sc.Dispose();
                 }
             }
         }

@@ -10,7 +10,7 @@ namespace EPiServer.Install
     /// Base class for database transaction based project installers. Use this if your application
     /// are to use installer that will install either a whole database or some of its tables.
     /// </summary>
-    class TransactedDatabaseInstaller : Installer, IDatabaseInstaller
+    public class TransactedDatabaseInstaller : Installer, IDatabaseInstaller
     {
         SqlConnection _conn;
         SqlTransaction _tran;

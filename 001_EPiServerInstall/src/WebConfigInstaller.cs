@@ -13,7 +13,7 @@ namespace EPiServer.Install
     /// Updates site settings in a mapped config file during Install. The file is saved only in
     /// Commit, so a rollback simply discards the changes.
     /// </summary>
-    class WebConfigInstaller : Installer
+    public class WebConfigInstaller : Installer
     {
 
         string _configFile;
