@@ -3,11 +3,20 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 need=""
-for p in mono-devel; do dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"; done
+for p in mono-devel curl; do dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"; done
 if [ -n "$need" ]; then apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null; fi
 
 dotnet build tests/Tests.csproj -nologo -v q -clp:ErrorsOnly
+dotnet build stubs/UpdateService -nologo -v q -clp:ErrorsOnly
 work=$(mktemp -d)
+pids=""
+trap 'kill $pids 2>/dev/null || true' EXIT
+
+# Update-service stand-in on loopback, serving the test catalog.
+export UPDATE_SERVICE_PORT=${UPDATE_SERVICE_PORT:-8731} UPDATE_SERVICE_URL="http://127.0.0.1:${UPDATE_SERVICE_PORT:-8731}/"
+mono stubs/UpdateService/bin/Debug/net48/UpdateService.exe tests/data/updates/catalog.xml > "$work/update-service.log" 2>&1 &
+pids="$pids $!"
+for i in $(seq 50); do curl -s -o /dev/null "$UPDATE_SERVICE_URL" && break; sleep 0.2; done
 export MONO_IOMAP=all MONO_REGISTRY_PATH="$work/registry" METABASE_FILE="$work/metabase.xml"
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
 set +e

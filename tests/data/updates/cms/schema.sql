@@ -1,0 +1,2 @@
+CREATE TABLE tblVersion (Version int)
+GO
