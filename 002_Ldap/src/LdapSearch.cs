@@ -213,10 +213,8 @@ namespace Ldap
 			else
 			{
 				// Setting this flag makes the next call start again with FirstAttribute. The
-				// iterator pointer is freed here because it is no longer needed.
+				// iterator pointer was already freed by FirstAttribute or NextAttribute.
 				this._newAttribResult = true;
-				if ( this._berptr != IntPtr.Zero ) 
-					LdapAPI.ber_free( this._berptr, 0 );
 				this._berptr = IntPtr.Zero;
 			}
 			return sReturn;
