@@ -35,13 +35,13 @@ namespace Tests
 			return this[name];
 		}
 
-		/// <summary>Parameters as "name=value".</summary>
+		/// <summary>Parameters as "name=value"; set after parsing, since Mono's parser lowercases values.</summary>
 		public InstallContext Context(params string[] parameters)
 		{
-			var args = new string[parameters.Length + 1];
-			parameters.CopyTo(args, 1);
-			args[0] = "logtoconsole=true";
-			return new InstallContext(null, args);
+			var context = new InstallContext(null, new[] { "logtoconsole=true" });
+			foreach (string parameter in parameters)
+				context.Parameters[parameter.Substring(0, parameter.IndexOf('='))] = parameter.Substring(parameter.IndexOf('=') + 1);
+			return context;
 		}
 
 		public string Log => _log.ToString();

@@ -55,15 +55,15 @@ namespace Tests
 		public void InstallAndCommitWriteSiteSettingsToTheFile()
 		{
 			var settings = new Dictionary<string, object> { ["SITEDISPLAYNAME"] = "New site", ["pageStartId"] = 42 };
-			var (installer, s) = Installer(settings, "ApplicationId=newapp", "VPPFolderPath=/srv/vpp", "DatabaseConnection=Data Source=new");
+			var (installer, s) = Installer(settings, "ApplicationId=NewApp", "VPPFolderPath=/srv/vpp", "DatabaseConnection=Data Source=new");
 			using (s)
 			{
 				var state = new Hashtable();
 				installer.Install(state);
 				installer.Commit(state);
-				Assert.Equal("newapp", Value(s, "//site/@applicationId"));
+				Assert.Equal("NewApp", Value(s, "//site/@applicationId"));
 				Assert.Equal("/srv/vpp/Files", Value(s, "//providers/add/@physicalPath"));
-				Assert.Equal("data source=new", Value(s, "//connectionStrings/add/@connectionString"), ignoreCase: true);
+				Assert.Equal("Data Source=new", Value(s, "//connectionStrings/add/@connectionString"));
 				Assert.Equal("New site", Value(s, "//siteSettings/@siteDisplayName"));
 				Assert.Equal("42", Value(s, "//siteSettings/@pageStartId"));
 			}
@@ -73,7 +73,7 @@ namespace Tests
 		public void RollbackLeavesFileAndParametersAreChecked()
 		{
 			var settings = new Dictionary<string, object> { ["pageStartId"] = "not a number", ["noSuchSetting"] = "x" };
-			var (installer, s) = Installer(settings, "ApplicationId=newapp", "VPPFolderPath=/srv/vpp", "DatabaseConnection=");
+			var (installer, s) = Installer(settings, "ApplicationId=NewApp", "VPPFolderPath=/srv/vpp", "DatabaseConnection=");
 			using (s)
 			{
 				var state = new Hashtable();
@@ -85,11 +85,11 @@ namespace Tests
 
 				installer.Install(state);
 				installer.Commit(state);
-				Assert.Equal("data source=old", Value(s, "//connectionStrings/add/@connectionString"), ignoreCase: true);
+				Assert.Equal("Data Source=old", Value(s, "//connectionStrings/add/@connectionString"));
 				Assert.Equal("7", Value(s, "//siteSettings/@pageStartId"));
 			}
 
-			var (noVpp, s2) = Installer(settings, "ApplicationId=newapp");
+			var (noVpp, s2) = Installer(settings, "ApplicationId=NewApp");
 			using (s2)
 				Assert.Equal("No virtual path provider folder was specified", Assert.Throws<Exception>(() => noVpp.Install(new Hashtable())).Message);
 		}
