@@ -13,4 +13,5 @@ kdb5_util create -s -r TEST.LOCAL -P master-password >/dev/null 2>&1
 kadmin.local -q "addprinc -pw user-password $(whoami)" >/dev/null 2>&1
 for port in "$@"; do kadmin.local -q "addprinc -randkey MSSQLSvc/localhost:$port" >/dev/null 2>&1; done
 krb5kdc -P "$krb_work/kdc.pid"
-echo user-password | kinit "$(whoami)" >/dev/null 2>&1
+for i in $(seq 25); do echo user-password | kinit "$(whoami)" >/dev/null 2>&1 && break; sleep 0.2; done
+klist -s
