@@ -58,7 +58,10 @@ class SqlServer
 					{
 						case 0x12: Send(PreLogin()); break;
 						case 0x10: Send(Login(message)); break;
-						case 0x01: Send(Batch(Encoding.Unicode.GetString(message, AllHeaders(message), message.Length - AllHeaders(message)))); break;
+						case 0x01:
+							int headers = AllHeaders(message);
+							Send(Batch(Encoding.Unicode.GetString(message, headers, message.Length - headers)));
+							break;
 						case 0x0E: Send(TransactionRequest(message)); break;
 						case 0x06: Send(Done(0x20, 0)); break;
 						default: Send(Error(50000, 16, "Request type " + type + " is not supported")); break;
@@ -190,7 +193,6 @@ class SqlServer
 				// A syntax error is reported as SQL Server does (class 15, number 170), anything else as class 16.
 				bool syntax = e.Message.Contains("syntax error");
 				w.Error(syntax ? 170 : 50000, syntax ? (byte)15 : (byte)16, e.Message);
-				w.Done(0x02, 0);
 			}
 			return w.ToArray();
 		}
@@ -294,7 +296,6 @@ class SqlServer
 			else
 			{
 				w.Error(50000, 16, "No transaction is active for request " + request);
-				w.Done(0x02, 0);
 				return w.ToArray();
 			}
 			w.Done(0, 0);
@@ -312,7 +313,6 @@ class SqlServer
 		{
 			var w = new Tokens();
 			w.Error(number, level, text);
-			w.Done(0x02, 0);
 			return w.ToArray();
 		}
 	}
@@ -340,6 +340,7 @@ class SqlServer
 			Bytes(oldValue);
 		}
 
+		/// <summary>ERROR, then the DONE that ends the failed request.</summary>
 		public void Error(int number, byte level, string message)
 		{
 			byte[] text = Encoding.Unicode.GetBytes(message), server = Encoding.Unicode.GetBytes("stand-in");
@@ -354,6 +355,7 @@ class SqlServer
 			Bytes(server);
 			Byte(0);
 			Bytes(BitConverter.GetBytes(1));
+			Done(0x02, 0);
 		}
 
 		/// <summary>DONE; the client counts rows for a statement other than SELECT (0xC1) only.</summary>
