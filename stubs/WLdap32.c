@@ -310,6 +310,7 @@ void ldap_memfree(void *block) { free(block); }
 uint32_t ldap_compare_s(void *ld, const wchar *dn, const wchar *attr, const wchar *value)
 {
 	NEED(ld);
+	NEED(dn);
 	char *d = utf8(dn), *a = utf8(attr), *v = utf8(value);
 	struct berval bv = { v ? strlen(v) : 0, v };
 	int rc = p_ldap_compare_ext_s(ld, d, a, &bv, NULL, NULL);

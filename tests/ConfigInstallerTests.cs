@@ -107,5 +107,26 @@ namespace Tests
 			Assert.Null(Value("added"));
 			Assert.NotNull(doc.SelectSingleNode("/configuration/system.web"));
 		}
+
+		[Fact]
+		public void RemoveOnlyXmlUpdateIsSavedAndRolledBack()
+		{
+			using var s = new Scratch();
+			string config = s.Write("web.config", "<configuration><appSettings><add key=\"a\" value=\"1\" /><add key=\"b\" value=\"2\" /></appSettings></configuration>");
+			string update = s.Write("web.config.xmlupdate", @"<update>
+  <remove path=""/configuration/appSettings/add[@key='a']"" />
+  <remove path=""/configuration/appSettings/add[@key='b']"" />
+</update>");
+			var installer = new XmlUpdateInstaller(update, update) { Context = s.Context() };
+			var state = new Hashtable();
+			installer.Install(state);
+			var doc = new XmlDocument();
+			doc.Load(config);
+			Assert.Empty(doc.SelectNodes("/configuration/appSettings/add"));
+
+			installer.Rollback(state);
+			doc.Load(config);
+			Assert.Equal(2, doc.SelectNodes("/configuration/appSettings/add").Count);
+		}
 	}
 }

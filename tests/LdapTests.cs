@@ -97,6 +97,9 @@ namespace Tests
 			Assert.Null(conn.Authenticate("jdoe", "wrong"));
 			Assert.Null(conn.AuthenticateWithBind("jdoe@example.test", "wrong"));
 			Assert.Null(conn.AuthenticateWithBind("Smith", "asmith-pw"));
+			// Compare mode with no unique DN compares at a null DN: an LDAP error, and the connection goes on.
+			Assert.Equal(LDAP_RETCODE.LDAP_PARAM_ERROR, Assert.Throws<LdapException>(() => conn.Authenticate("Smith", "asmith-pw")).LdapErrorCode);
+			Assert.Equal(Jdoe, conn.Authenticate("jdoe", "jdoe-pw"));
 		}
 
 		[Fact]

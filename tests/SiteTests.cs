@@ -103,11 +103,14 @@ namespace Tests
 			using var s = Site();
 			s.Write("web.config", "<configuration />");
 			var setup = new SystemSetupInstaller(s.Write("setup.xml",
-				@"<root><setup><location><acl><set name=""{Users}"" value=""read"" /></acl></location></setup></root>"), s.Dir, 5, null);
+				@"<root><setup><location path=""$VPPFOLDERPLACEHOLDER$""><acl><set name=""{Users}"" value=""all"" /></acl></location>
+				<location><acl><set name=""{Users}"" value=""read"" /></acl></location></setup></root>"), s.Dir, 5, null);
 			var lines = new List<string>();
 			setup.InfoLogged += (sender, e) => lines.Add((string)sender);
+			// With no Context, a location without VPPFolderPath is only logged and the rest is applied.
 			setup.Install();
-			Assert.Equal(new[] { "=== Configuring root location ===", @"Setting NTFS access rights Read for ""BUILTIN\Users""" }, lines);
+			Assert.Contains(lines, l => l.StartsWith("Failed to set up NTFS permissions for $VPPFOLDERPLACEHOLDER$"));
+			Assert.Equal(new[] { "=== Configuring root location ===", @"Setting NTFS access rights Read for ""BUILTIN\Users""" }, lines.Skip(lines.Count - 2));
 			Assert.Contains(IIsWebServer.List(), w => w.Instance == 5);
 		}
 

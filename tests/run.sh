@@ -21,8 +21,7 @@ mono stubs/UpdateService/bin/Debug/net48/UpdateService.exe tests/data/updates/ca
 pids="$pids $!"
 for i in $(seq 50); do curl -s -o /dev/null "$UPDATE_SERVICE_URL" && break; sleep 0.2; done
 
-# slapd on 127.0.0.1:389 and :636 with the test directory (a packaged slapd that apt started is stopped first).
-pkill -x slapd && sleep 1 || true
+# slapd on 127.0.0.1:389 and :636 with the test directory.
 bash tests/ldap/start.sh "$work/ldap"
 pids="$pids $(cat "$work/ldap/slapd.pid")"
 export LDAPTLS_CACERT="$work/ldap/cert.pem"
@@ -30,7 +29,6 @@ export LDAPTLS_CACERT="$work/ldap/cert.pem"
 # SQL Server stand-ins on loopback (one reporting a 7.0 server version), and a local Kerberos realm
 # for integrated sign-in.
 export SQL_SERVER_PORT=${SQL_SERVER_PORT:-11433} SQL_SERVER_LEGACY_PORT=${SQL_SERVER_LEGACY_PORT:-11434}
-pkill -x krb5kdc && sleep 1 || true
 source tests/kerberos/start.sh "$work/kerberos" "${KDC_PORT:-8888}" "$SQL_SERVER_PORT" "$SQL_SERVER_LEGACY_PORT"
 pids="$pids $(cat "$work/kerberos/kdc.pid")"
 for server in "$SQL_SERVER_PORT 12.0.2000" "$SQL_SERVER_LEGACY_PORT 7.0.623"; do

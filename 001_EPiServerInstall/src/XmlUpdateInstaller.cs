@@ -105,8 +105,7 @@ namespace EPiServer.Install
                 {
                     xmlMerger.SkipExisting = true; // Don't replace elements already in the file if in add mode
                     xmlMerger.MergeNodesRecursive(chunk.ChildNodes, xml.DocumentElement, "");
-                    // _changesMade is set for any add or set chunk, even one that changed nothing.
-                    // A remove chunk alone does not set it, so the file is not saved.
+                    // _changesMade is set for any add, set or remove chunk, even one that changed nothing.
                     _changesMade = true;
                 }
                 else if(chunk.LocalName.Equals("set", StringComparison.InvariantCultureIgnoreCase))
@@ -118,6 +117,7 @@ namespace EPiServer.Install
                 else if (chunk.LocalName.Equals("remove", StringComparison.InvariantCultureIgnoreCase))
                 {
                     xmlMerger.DeleteByPath(chunk.Attributes["path"].Value, xml.DocumentElement);
+                    _changesMade = true;
                 }
             }
         }

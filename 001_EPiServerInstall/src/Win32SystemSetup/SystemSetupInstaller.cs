@@ -257,7 +257,7 @@ namespace EPiServer.Install.Win32SystemSetup
 			}
 			catch (Exception ex)
 			{
-				Context.LogMessage(string.Format("Failed to set up NTFS permissions for {0} [{1}]", path, ex.Message));
+				Log("Failed to set up NTFS permissions for {0} [{1}]", path, ex.Message);
 				return;
 			}
 
