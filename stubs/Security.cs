@@ -137,6 +137,7 @@ namespace ElektroPost.Win32.Security
 	{
 		private static readonly Dictionary<string, Dacl> _stored = new Dictionary<string, Dacl>();
 		private Dacl _dacl;
+		private bool _disposed;
 
 		/// <summary>The descriptor last stored for an existing file or folder; an empty DACL at first.</summary>
 		public static SecurityDescriptor GetFileSecurity(string path)
@@ -163,14 +164,18 @@ namespace ElektroPost.Win32.Security
 
 		public void SetNamedSecurityInfo(string path, SE_OBJECT_TYPE type, SECURITY_INFORMATION info)
 		{
+			if (_disposed)
+				throw new ObjectDisposedException("SecurityDescriptor");
 			if (!File.Exists(path) && !Directory.Exists(path))
 				throw new FileNotFoundException("The system cannot find the file specified", path);
 			lock (_stored)
 				_stored[Path.GetFullPath(path)] = _dacl;
 		}
 
+		/// <summary>Releases the descriptor, as the native one is freed: it can't be written after this.</summary>
 		public void Dispose()
 		{
+			_disposed = true;
 		}
 	}
 }

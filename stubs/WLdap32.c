@@ -36,15 +36,13 @@ struct berval { unsigned long bv_len; char *bv_val; };
 #define AUTH_NTLM 0x1086u
 #define AUTH_DIGEST 0x4086u
 
-/* SEC_WINNT_AUTH_IDENTITY as SEC_WINNT_AUTH_IDENTITY.cs lays it out (Pack=1). */
-#pragma pack(push, 1)
+/* SEC_WINNT_AUTH_IDENTITY with the native (natural) alignment that Windows gives it. */
 typedef struct {
 	wchar *User; uint32_t UserLength;
 	wchar *Domain; uint32_t DomainLength;
 	wchar *Password; uint32_t PasswordLength;
 	uint32_t Flags;
 } SEC_WINNT_AUTH_IDENTITY;
-#pragma pack(pop)
 
 static __thread uint32_t last_error;
 static void *lib;

@@ -112,10 +112,11 @@ namespace Tests
 		public void RemoveOnlyXmlUpdateIsSavedAndRolledBack()
 		{
 			using var s = new Scratch();
-			string config = s.Write("web.config", "<configuration><appSettings><add key=\"a\" value=\"1\" /><add key=\"b\" value=\"2\" /></appSettings></configuration>");
+			string config = s.Write("web.config", "<configuration><appSettings><add key=\"a\" value=\"1\" /><add key=\"b\" value=\"2\" /><add key=\"c\" value=\"3\" /></appSettings></configuration>");
 			string update = s.Write("web.config.xmlupdate", @"<update>
+  <!-- a comment among the chunks is passed over; a path may match several entries -->
   <remove path=""/configuration/appSettings/add[@key='a']"" />
-  <remove path=""/configuration/appSettings/add[@key='b']"" />
+  <remove path=""/configuration/appSettings/add[@key!='a']"" />
 </update>");
 			var installer = new XmlUpdateInstaller(update, update) { Context = s.Context() };
 			var state = new Hashtable();
@@ -126,7 +127,7 @@ namespace Tests
 
 			installer.Rollback(state);
 			doc.Load(config);
-			Assert.Equal(2, doc.SelectNodes("/configuration/appSettings/add").Count);
+			Assert.Equal(3, doc.SelectNodes("/configuration/appSettings/add").Count);
 		}
 	}
 }

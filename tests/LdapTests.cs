@@ -83,6 +83,16 @@ namespace Tests
 			Assert.Equal(new[] { "uid", "groupMembership" }, names);
 			Assert.Equal(new[] { Staff }, search["groupMembership"]);
 			Assert.False(search.Read());
+
+			// A walk left unfinished starts again on the next entry and after a new search.
+			search.Search("(objectClass=person)", new[] { "uid", "sn" });
+			Assert.True(search.Read());
+			Assert.Equal("sn", search.ReadAttributeName());
+			Assert.True(search.Read());
+			Assert.Equal("sn", search.ReadAttributeName());
+			search.Search("(uid=bsmith)", new[] { "uid" });
+			Assert.True(search.Read());
+			Assert.Equal("uid", search.ReadAttributeName());
 		}
 
 		[Fact]
@@ -115,6 +125,8 @@ namespace Tests
 		{
 			LdapConnection.ClearCache();
 			using LdapConnection conn = Open();
+			using (LdapConnection fresh = Open())
+				Assert.True(fresh.IsMemberOf(Jdoe, Staff, true));
 			Assert.True(conn.IsMemberOf(Jdoe, Developers));
 			Assert.True(conn.IsMemberOf(Jdoe, Staff));
 			Assert.True(conn.IsMemberOf(Bsmith, Staff));

@@ -62,6 +62,7 @@ namespace Tests
     <acl><set name=""{Everyone}"" value=""change"" /><add name=""{IWAM}"" value=""write"" /></acl>
     <web.config><system.web><authorization><allow users=""*"" /></authorization></system.web></web.config>
   </location>
+  <location path=""{RootDir}""><web.config><system.web /></web.config></location>
 </setup></root>";
 
 		[Fact]
@@ -95,6 +96,7 @@ namespace Tests
 			string config = s["web.config"];
 			Assert.Equal("/sub/", Value(config, "/configuration/appSettings/add[@key='root']/@value"));
 			Assert.Equal("*", Value(config, "/configuration/location[@path='upload']/system.web/authorization/allow/@users"));
+			Assert.NotNull(Load(config).SelectSingleNode("/configuration/location[@path='/sub/']/system.web"));
 		}
 
 		[Fact]

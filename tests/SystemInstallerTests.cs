@@ -45,6 +45,12 @@ namespace Tests
 				Assert.True(File.Exists(s[@"admin/default.asp"]));
 				Assert.True(File.Exists(s[@"edit/page.asp"]));
 				Assert.False(File.Exists(s[@"edit/_backup/page.asp"]));
+
+				// A connection string without a provider is exported as it stands.
+				using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\ElektroPost\EPiServer3\7", true))
+					key.SetValue("EPsConnection", "Data Source=db");
+				new GatlingInstaller(s.Dir, 7) { Context = context }.Install(new Hashtable());
+				Assert.Equal("Data Source=db", context.Parameters["EPsConnection"]);
 			}
 			finally
 			{

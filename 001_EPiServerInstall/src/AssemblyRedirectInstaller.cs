@@ -2,6 +2,7 @@ using System;
 using Microsoft.Win32;
 using System.Xml;
 using System.Collections;
+using System.Linq;
 using System.Reflection;
 using System.Configuration.Install;
 using ElektroPost.Win32;
@@ -147,9 +148,10 @@ namespace EPiServer.Install
 			redir.Attributes.Append( oldVer );
 			redir.Attributes.Append( _newVer );
 		
-			// Existing redirects for this assembly are removed, leaving only the new one.
+			// Existing redirects for this assembly are removed, leaving only the new one. They are
+			// copied out first, since a removal would end the walk over the live node list.
 			XmlNodeList redirectNodes = node.SelectNodes( "ms:bindingRedirect", nsmgr );
-			foreach( XmlNode oldnode in redirectNodes )
+			foreach( XmlNode oldnode in redirectNodes.Cast<XmlNode>().ToList() )
 				oldnode.ParentNode.RemoveChild( oldnode );
 
 			node.AppendChild( redir );
@@ -211,10 +213,10 @@ namespace EPiServer.Install
 
 		private XmlNode GetIdNode(XmlNamespaceManager nsmgr, XmlDocument xml)
 		{
-			// The token is matched as lowercase hex, so an entry that stores the token in
-			// uppercase is not found and a second entry is added.
+			// The stored token is lowercased before it is matched, so an entry that writes the token
+			// in uppercase is found too.
 			return xml.SelectSingleNode( string.Format(
-				"/configuration/runtime/ms:assemblyBinding/ms:dependentAssembly/ms:assemblyIdentity[@publicKeyToken=\"{0}\" and @name=\"{1}\"]",
+				"/configuration/runtime/ms:assemblyBinding/ms:dependentAssembly/ms:assemblyIdentity[translate(@publicKeyToken,\"ABCDEF\",\"abcdef\")=\"{0}\" and @name=\"{1}\"]",
 				this.ByteArrayToString( this._sourceAss.GetPublicKeyToken() ),
 				this._sourceAss.Name ), 
 				nsmgr );

@@ -79,10 +79,11 @@ namespace EPiServer.Install
 			}
 			finally
 			{
-				// The reader and file are closed and the count is logged even when a statement
+				// The reader, file and connection are closed and the count is logged even when a statement
 				// fails, so the logged count includes the failing statement.
 				sqlReader.Close();
 				fileStream.Close();
+				conn.Close();
 				this.Context.LogMessage( string.Format("{0} queries where executed against database", nrOfCommands) );
 			}
 		}
@@ -465,7 +466,11 @@ namespace EPiServer.Install
 			{
 				if( key == null )
 					break;
+				RegistryKey parent = key;
 				key = key.OpenSubKey( val );
+				// Each intermediate key is closed once its subkey is open.
+				if( parent != Registry.LocalMachine )
+					parent.Close();
 			}
 			return key;
 		}
@@ -478,12 +483,15 @@ namespace EPiServer.Install
 				string val = values[ i ];
 				if( key == null )
 					break;
+				RegistryKey parent = key;
 				// Only the last key in the path is opened writable; the intermediate keys are
-				// opened read-only.
+				// opened read-only and closed once their subkey is open.
 				if( i == values.Length - 1 ) // for the last membor we request subkey for writing
 					key = key.OpenSubKey( val, true );
 				else
 					key = key.OpenSubKey( val );
+				if( parent != Registry.LocalMachine )
+					parent.Close();
 			}
 			return key;
 		}

@@ -106,7 +106,7 @@ namespace EPiServer.Install
         /// <summary>
         /// Removes the first "PROVIDER=...;" segment, matched case-insensitively. For example,
         /// "Provider=SQLOLEDB;Data Source=x" gives "Data Source=x". If there is no PROVIDER= the
-        /// result is an empty string, not the input. A provider segment with no trailing ';' is
+        /// input is returned as it stands. A provider segment with no trailing ';' is
         /// dropped together with everything after it.
         /// </summary>
         protected string RemoveProvider(string conn)
@@ -128,6 +128,10 @@ namespace EPiServer.Install
                 {
                     ret = ret + newConn.Substring(z2 + 1);
                 }
+            }
+            else
+            {
+                ret = newConn;
             }
 
             return ret;

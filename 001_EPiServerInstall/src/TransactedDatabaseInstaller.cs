@@ -89,11 +89,11 @@ namespace EPiServer.Install
         public override void Rollback(IDictionary savedState)
         {
             base.Rollback(savedState);
-            if (_tran != null)
+            // A transaction that the server already ended has no connection and is not rolled
+            // back again, so the connection below is still closed.
+            if (_tran != null && _tran.Connection != null)
             {
                 Context.LogMessage("Rolling back database transaction");
-                // _tran is still set after a failed Open, so Rollback may be called on a
-                // transaction that never started.
                 _tran.Rollback("TransactedDatabaseInstaller");
             }
             else

@@ -1,6 +1,7 @@
 using System;
 using System.Xml;
 using System.Xml.XPath;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Text;
 
@@ -50,10 +51,10 @@ namespace EPiServer.Install
 						orgNode = CopyNode(baseOrgNode.OwnerDocument, node);
 						baseOrgNode.AppendChild(orgNode);
 					}
-					else if (node.HasChildNodes || !SkipExisting)
+					else if (node.SelectSingleNode("*") != null || !SkipExisting)
 					{
-						// With SkipExisting, leaf elements already present keep their values;
-						// elements with children are still merged.
+						// With SkipExisting, leaf elements already present keep their values and
+						// text; elements with child elements are still merged.
 						MergeNodes(orgNode, node);
 					}
 					if(node.HasChildNodes)
@@ -78,12 +79,16 @@ namespace EPiServer.Install
 			pathExpr.SetContext(nsmgr);
 			XPathNodeIterator nodes = nav.Select(pathExpr);
 
-			// loop found nodes and remove
+			// The matches are collected before any is deleted, since deleting a node ends the
+			// iterator's walk; each match is then removed from baseXml.
+			List<XPathNavigator> found = new List<XPathNavigator>();
 			while(nodes.MoveNext())
+				found.Add(nodes.Current.Clone());
+
+			// loop found nodes and remove
+			foreach(XPathNavigator node in found)
 			{
-			    // Deleting while iterating relies on the navigator; each match is removed from
-			    // baseXml.
-			    nodes.Current.DeleteSelf();
+			    node.DeleteSelf();
 			}
 		}
 

@@ -82,7 +82,7 @@ namespace EPiServer.Install
             foreach (XmlNode chunk in xmlUpdate.DocumentElement.ChildNodes)
             {
                 // Should we skip this chunk?
-                if (chunk.Attributes["requiredRuntime"] != null)
+                if (chunk.Attributes?["requiredRuntime"] != null)
                 {
                     requiredRuntime = new Version(chunk.Attributes["requiredRuntime"].Value);
                     try

@@ -58,7 +58,9 @@ namespace Ldap
 			{
 				if (value != _logonName)
 				{
+					// Another logon name drops the DN found for the previous one.
 					_authenticated = false;
+					_dn = null;
 					_logonName = value;
 				}
 			}
@@ -91,13 +93,13 @@ namespace Ldap
 		}
 		/// <summary>
 		/// The values go through the properties, so any change clears the authenticated flag before
-		/// the check runs.
+		/// the check runs. The logon name is set first, since a new one clears the DN.
 		/// </summary>
 		public bool Authenticate(bool authWithBind, string distinguishedName, string logonName, string password)
 		{
 			_authenticateWithBind = authWithBind;
-			DistinguishedName = distinguishedName;
 			LogonName = logonName;
+			DistinguishedName = distinguishedName;
 			Password = password;
 			return Authenticate();
 		}

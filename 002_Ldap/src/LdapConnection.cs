@@ -219,7 +219,7 @@ namespace Ldap
 			// then, entries stored in the meantime are evicted immediately.
 			HttpRuntime.Cache.Remove(_rootCacheKey);
 		}
-		private Hashtable _testedGroupNames;
+		private Hashtable _testedGroupNames = new Hashtable(40);
 		public bool IsMemberOf(string nameToTest, string groupToSearchFor, bool isRecursive)
 		{
 			// Disposing the pushed context pops it on every exit from the block, including the

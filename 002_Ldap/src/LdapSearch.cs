@@ -169,9 +169,13 @@ namespace Ldap
 		/// </summary>
 		public bool Read()
 		{
-			// This clears the cached entry so the indexer and DistinguishedName reflect only the
-			// entry read now.
+			// This clears the cached entry and any unfinished attribute walk, so the indexer,
+			// DistinguishedName and ReadAttributeName reflect only the entry read now.
 			this._managedEntry = null;
+			if( this._berptr != IntPtr.Zero )
+				LdapAPI.ber_free( this._berptr, 0 );
+			this._berptr = IntPtr.Zero;
+			this._newAttribResult = true;
 			if( this._newResult )
 			{
 				this._entry = this._conn.FirstEntry( this._res );				
@@ -257,6 +261,7 @@ namespace Ldap
 			if( this._berptr != IntPtr.Zero ) 
 				LdapAPI.ber_free( this._berptr, 0 );
 			this._berptr = IntPtr.Zero;
+			this._newAttribResult = true;
 			this._conn.MessageFree( this._res );
 			this._res = IntPtr.Zero;
 		}

@@ -7,7 +7,7 @@ namespace Ldap
     /// Field order must match the native structure; reordering fields breaks the layout the sign-in
     /// call reads.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack=1)]
+    [StructLayout(LayoutKind.Sequential)]
     public class SEC_WINNT_AUTH_IDENTITY
     {
         [MarshalAs(UnmanagedType.LPWStr)]

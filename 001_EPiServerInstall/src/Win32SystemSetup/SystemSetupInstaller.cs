@@ -116,7 +116,7 @@ namespace EPiServer.Install.Win32SystemSetup
         }
 
         /// <summary>
-        /// Only elements whose value or name attribute contains the token are matched. On those,
+        /// Only elements whose value, name or path attribute contains the token are matched. On those,
         /// the token is replaced in every attribute, not only value and name. The token is placed
         /// inside the XPath quotes, so a token containing a single quote would break the query.
         /// </summary>
@@ -131,7 +131,7 @@ namespace EPiServer.Install.Win32SystemSetup
                 }
             }
 
-            nodes = doc.SelectNodes(".//*[contains(@name, '" + replace + "')]");
+            nodes = doc.SelectNodes(".//*[contains(@name, '" + replace + "') or contains(@path, '" + replace + "')]");
             foreach (XmlNode node in nodes)
             {
                 foreach (XmlAttribute attribute in node.Attributes)
@@ -219,9 +219,8 @@ namespace EPiServer.Install.Win32SystemSetup
                                         }
                                         if (coll.LocalName == "remove")
                                         {
-                                            // Removing an entry while looping forward skips the
-                                            // entry that moves into slot n.
-                                            dir.Property[coll_2].Remove(dir.Property[coll_2][n]);
+                                            // The entry that moves into slot n is checked next.
+                                            dir.Property[coll_2].Remove(dir.Property[coll_2][n--]);
                                             Log("Removing value \"{0}\" from IIS metabase collection \"{1}\"", coll_value, coll_2);
                                         }
 
@@ -343,7 +342,10 @@ namespace EPiServer.Install.Win32SystemSetup
                                         Log("Setting NTFS access rights All for \"{0}\"", node.Attributes["name"].Value);
                                     }
                                     else
+                                    {
+                                        sd.Dispose();
                                         throw new Exception("Unknown access " + node.Attributes["value"].Value);
+                                    }
 
                         // Inheritance is set for both files and subfolders.
                         AceAccessAllowed ace = new AceAccessAllowed(s, access, AceFlags.ObjectInherit | AceFlags.ContainerInherit);
@@ -353,10 +355,9 @@ namespace EPiServer.Install.Win32SystemSetup
                     // ProtectedDACL stops permissions from being inherited from the parent folder.
                     // The descriptor is written after each element is processed.
                     sd.SetNamedSecurityInfo(fullPath, SE_OBJECT_TYPE.FileObject, SECURITY_INFORMATION.ProtectedDACL | SECURITY_INFORMATION.Dacl);
-                    // sd is disposed inside the loop, yet later elements still use sd and d.
-                    sd.Dispose();
                 }
             }
+            sd.Dispose();
             	return;
         }
                 		
