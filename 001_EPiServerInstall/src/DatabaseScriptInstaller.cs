@@ -79,8 +79,8 @@ namespace EPiServer.Install
 			}
 			finally
 			{
-				// The reader, file and connection are closed and the count is logged even when a statement
-				// fails, so the logged count includes the failing statement.
+				// The reader, file and connection are closed and the count is logged even when a
+				// statement fails, so the logged count includes the failing statement.
 				sqlReader.Close();
 				fileStream.Close();
 				conn.Close();
