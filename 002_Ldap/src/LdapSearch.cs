@@ -261,7 +261,6 @@ namespace Ldap
 			if( this._berptr != IntPtr.Zero ) 
 				LdapAPI.ber_free( this._berptr, 0 );
 			this._berptr = IntPtr.Zero;
-			this._newAttribResult = true;
 			this._conn.MessageFree( this._res );
 			this._res = IntPtr.Zero;
 		}
