@@ -425,7 +425,7 @@ namespace Ldap
 				//
 				// Activate SSL, ignore error during set). Errors can occur if SSL is already active.
 				// see http://developer.novell.com/ndk/doc/ndslib/ldap_enu/data/glabl_options.html
-				UInt32 sslMode = (UInt32)LdapAPI.LDAP_OPT_ON;
+				UInt32 sslMode = LdapAPI.LDAP_OPT_ON;
 				// The result is ignored because the option can fail when SSL is already active.
 				LdapAPI.ldap_set_option (_ldapHandle, LDAP_OPTION.LDAP_OPT_SSL, ref sslMode);
 			}
@@ -439,7 +439,7 @@ namespace Ldap
 		public IntPtr SslInit(string host)
 		{
 			// only SSL port.
-			IntPtr ldapHandle = LdapAPI.ldap_sslinit(host, LdapAPI.LDAP_SSL_PORT, (int)LdapAPI.LDAP_OPT_ON);
+			IntPtr ldapHandle = LdapAPI.ldap_sslinit(host, LdapAPI.LDAP_SSL_PORT, LdapAPI.LDAP_OPT_ON);
 			if (ldapHandle == IntPtr.Zero)
 			{
 				throw new LdapException("LdapConnection.SslInit failed");
@@ -554,13 +554,11 @@ namespace Ldap
 		}
 		public IntPtr FirstEntry(IntPtr res)
 		{
-			IntPtr entry = LdapAPI.ldap_first_entry(_ldapHandle, res);
-			return entry;
+			return LdapAPI.ldap_first_entry(_ldapHandle, res);
 		}
 		public IntPtr NextEntry(IntPtr entry)
 		{
-			IntPtr nextEntry = LdapAPI.ldap_next_entry(_ldapHandle, entry);
-			return nextEntry;
+			return LdapAPI.ldap_next_entry(_ldapHandle, entry);
 		}
 		public string FirstAttribute(IntPtr entry, ref IntPtr berptr)  
 		{

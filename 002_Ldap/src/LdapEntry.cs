@@ -14,7 +14,7 @@ namespace Ldap
         private string _dn;
         /// <param name="conn">LdapConnection</param>
         /// <param name="entry">an ldap entry in the returned search </param>
-        public LdapEntry(LdapConnection conn, nint entry)
+        public LdapEntry(LdapConnection conn, IntPtr entry)
         {
             _conn = conn;
             _entry = entry;
