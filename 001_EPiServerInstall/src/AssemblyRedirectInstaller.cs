@@ -141,12 +141,12 @@ namespace EPiServer.Install
 		private void RedirectVersion( Version newVer, XmlNode node, XmlDocument xml, XmlNamespaceManager nsmgr )
 		{
 			XmlNode redir = xml.CreateNode( XmlNodeType.Element, "bindingRedirect", "urn:schemas-microsoft-com:asm.v1" );
-			XmlAttribute oldVer = xml.CreateAttribute("oldVersion");
-			XmlAttribute _newVer = xml.CreateAttribute("newVersion");
-			_newVer.Value = newVer.ToString();
-			oldVer.Value = $"{newVer.Major}.0.0.0-{newVer.Major}.65535.65535.65535";
-			redir.Attributes.Append( oldVer );
-			redir.Attributes.Append( _newVer );
+			XmlAttribute oldVersionAttribute = xml.CreateAttribute("oldVersion");
+			XmlAttribute newVersionAttribute = xml.CreateAttribute("newVersion");
+			newVersionAttribute.Value = newVer.ToString();
+			oldVersionAttribute.Value = $"{newVer.Major}.0.0.0-{newVer.Major}.65535.65535.65535";
+			redir.Attributes.Append( oldVersionAttribute );
+			redir.Attributes.Append( newVersionAttribute );
 		
 			// Existing redirects for this assembly are removed, leaving only the new one. They are
 			// copied out first, since a removal would end the walk over the live node list.

@@ -341,7 +341,7 @@ namespace EPiServer.Install
 				Product masterProduct;
 				masterProduct = InstallPackageManager.CreateMasterProduct( path );
 				// if it was not deemed valid as a newer EPiServer installation, then we are trusting it strongly enough to add it as a EPiServer v3 site
-				if( masterProduct.ProductVersion == null || !(masterProduct.ProductVersion != string.Empty) )
+				if( masterProduct.ProductVersion == null || masterProduct.ProductVersion == string.Empty )
 					instances.Add( hive );
 			}
 
@@ -636,7 +636,7 @@ namespace EPiServer.Install
 
 			public void SaveFile( string fileName )
 			{
-				bool exception = false;
+				bool succeeded = false;
 				try
 				{
 					System.IO.FileStream target = new System.IO.FileStream( fileName, System.IO.FileMode.Create, System.IO.FileAccess.Write );
@@ -653,11 +653,11 @@ namespace EPiServer.Install
 					}
 					// This flag is set only after a successful copy; otherwise the partially
 					// written target file is deleted, and any delete failure is ignored.
-					exception = true;
+					succeeded = true;
 				}
 				finally
 				{
-					if( !exception )
+					if( !succeeded )
 					{
 						try
 						{
@@ -676,7 +676,7 @@ namespace EPiServer.Install
 				System.Net.WebRequest req;
 				System.Net.WebResponse resp;
 				System.IO.Stream respStream;
-				bool exception = false;
+				bool succeeded = false;
 				try
 				{
 					req = System.Net.WebRequest.Create( address );
@@ -695,7 +695,7 @@ namespace EPiServer.Install
 							respStream.Close();
 					}
 
-					exception = true;
+					succeeded = true;
 				}
 				catch(Exception e)
 				{
@@ -712,7 +712,7 @@ namespace EPiServer.Install
 					// failure the buffer is closed.
 					if( this.DataStream != null )
 					{
-						if( exception )
+						if( succeeded )
 							this.DataStream.Seek(0,System.IO.SeekOrigin.Begin);
 						else
 							this.DataStream.Close();

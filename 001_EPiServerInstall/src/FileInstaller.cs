@@ -26,7 +26,7 @@ namespace EPiServer.Install
 		bool _haveExistingDestination;
 		string _movedFileOrg; 
 		string _movedFileNew;
-		string[] templateExtentions = new string[] { "_template.css", "_template.js" };
+		string[] templateExtensions = new string[] { "_template.css", "_template.js" };
 
 		/// <summary>Constructor
 		/// </summary>
@@ -57,13 +57,13 @@ namespace EPiServer.Install
 		{
 			base.Install (savedState);
 
-			foreach( string tme in templateExtentions )  { 
-				if( this._destinationFile.EndsWith( tme ) )
+			foreach( string templateExtension in templateExtensions )  { 
+				if( this._destinationFile.EndsWith( templateExtension ) )
 				{
 					this.Context.LogMessage( string.Format("Found template file \"{0}\"", _destinationFile) );
 					// Installing "x_template.css" renames an existing "x.css" to "removed_x.css";
 					// Rollback renames it back.
-					string moveFileOrg = this._destinationFile.Substring(0,this._destinationFile.Length-tme.Length) + Path.GetExtension( tme );
+					string moveFileOrg = this._destinationFile.Substring(0,this._destinationFile.Length-templateExtension.Length) + Path.GetExtension( templateExtension );
 					if( File.Exists( moveFileOrg ) )
 					{
 						string moveFileNew = Path.GetDirectoryName(moveFileOrg)+@"\"+moveFilePrefix+Path.GetFileName(moveFileOrg);
@@ -165,10 +165,10 @@ namespace EPiServer.Install
 			try
 			{
 				FileInfo source = new FileInfo(this._sourceFile);
-				FileInfo blah = new FileInfo(this._destinationFile);
+				FileInfo destination = new FileInfo(this._destinationFile);
 				// Files are compared by CRC32 only; if either file cannot be read the copy
 				// proceeds as though they differ.
-				return (Crc32.GetCrc32(source) == Crc32.GetCrc32(blah));
+				return (Crc32.GetCrc32(source) == Crc32.GetCrc32(destination));
 			}
 			catch
 			{

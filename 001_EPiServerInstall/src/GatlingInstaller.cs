@@ -111,27 +111,26 @@ namespace EPiServer.Install
         /// </summary>
         protected string RemoveProvider(string conn)
         {
-            string k = "PROVIDER=";
-            string newConn = conn;
+            string providerKey = "PROVIDER=";
             string ret = string.Empty;
-            int z = newConn.ToUpper().IndexOf(k);
-            if (z >= 0)
+            int providerStart = conn.ToUpper().IndexOf(providerKey);
+            if (providerStart >= 0)
             {
-                int z2 = newConn.IndexOf(";", z);
+                int providerEnd = conn.IndexOf(";", providerStart);
 
-                if (z > 0)
+                if (providerStart > 0)
                 {
-                    ret = ret + newConn.Substring(0, z);
+                    ret = ret + conn.Substring(0, providerStart);
                 }
 
-                if (z2 >= 0 && z2 < newConn.Length)
+                if (providerEnd >= 0 && providerEnd < conn.Length)
                 {
-                    ret = ret + newConn.Substring(z2 + 1);
+                    ret = ret + conn.Substring(providerEnd + 1);
                 }
             }
             else
             {
-                ret = newConn;
+                ret = conn;
             }
 
             return ret;

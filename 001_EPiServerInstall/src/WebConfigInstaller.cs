@@ -49,11 +49,11 @@ namespace EPiServer.Install
             // Open the configuration file as a Configuration object.
             _config = ConfigurationManager.OpenMappedExeConfiguration(configMap, ConfigurationUserLevel.None);
 
-            object cfg2 = _config.GetSection("episerver");
+            object episerverSection = _config.GetSection("episerver");
 
             // The section is reached by reflection, so this code has no compile-time reference to
             // EPiServer.Configuration.
-            object virtualPathSettings = cfg2.GetType().InvokeMember("VirtualPathSettings", BindingFlags.Instance | BindingFlags.GetProperty | BindingFlags.Public, null, cfg2, null);
+            object virtualPathSettings = episerverSection.GetType().InvokeMember("VirtualPathSettings", BindingFlags.Instance | BindingFlags.GetProperty | BindingFlags.Public, null, episerverSection, null);
 
             ProviderSettingsCollection virtualPathSettingsCollection = (ProviderSettingsCollection) virtualPathSettings.GetType().InvokeMember("Providers", BindingFlags.Instance | BindingFlags.GetProperty | BindingFlags.Public, null, virtualPathSettings, null);
 
@@ -63,7 +63,7 @@ namespace EPiServer.Install
             }
 
             // No support for DB from project files, use settings from first site
-            object sites = cfg2.GetType().GetProperty("Sites").GetGetMethod().Invoke(cfg2, null); 
+            object sites = episerverSection.GetType().GetProperty("Sites").GetGetMethod().Invoke(episerverSection, null); 
             
             object site =  null;
             foreach (object o in (System.Configuration.ConfigurationElementCollection) sites)
@@ -91,7 +91,7 @@ namespace EPiServer.Install
             {
                 try
                 {
-                    pinfo = siteSettings.GetType().GetProperty(kvpair.Key.ToString(), 
+                    pinfo = siteSettings.GetType().GetProperty(kvpair.Key, 
                         BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
 
                     if (pinfo != null)

@@ -204,24 +204,24 @@ namespace EPiServer.Install.Win32SystemSetup
                                 bool found = false;
                                 // Collection entries are strings of the form "name,value", and an
                                 // entry is matched by the prefix "name,".
-                                string coll_2 = child.Attributes["name"].Value;
-                                string coll_value = coll.Attributes["name"].Value;
+                                string collectionName = child.Attributes["name"].Value;
+                                string entryName = coll.Attributes["name"].Value;
 
-                                for (int n = 0; n < dir.Property[coll_2].Count; n++)
+                                for (int n = 0; n < dir.Property[collectionName].Count; n++)
                                 {
-                                    if (dir.Property[coll_2][n].ToString().StartsWith(coll_value + ","))
+                                    if (dir.Property[collectionName][n].ToString().StartsWith(entryName + ","))
                                     {
                                         if (coll.LocalName == "set")
                                         {
-                                            string coll_3 = coll_value + "," + coll.Attributes["value"].Value;
-                                            Log("Setting IIS metabase property \"{0}\" in collection \"{1}\" to value \"{2}\"", coll_value, coll_2, coll_3);
-                                            dir.Property[coll_2][n] = coll_3;
+                                            string entry = entryName + "," + coll.Attributes["value"].Value;
+                                            Log("Setting IIS metabase property \"{0}\" in collection \"{1}\" to value \"{2}\"", entryName, collectionName, entry);
+                                            dir.Property[collectionName][n] = entry;
                                         }
                                         if (coll.LocalName == "remove")
                                         {
                                             // The entry that moves into slot n is checked next.
-                                            dir.Property[coll_2].Remove(dir.Property[coll_2][n--]);
-                                            Log("Removing value \"{0}\" from IIS metabase collection \"{1}\"", coll_value, coll_2);
+                                            dir.Property[collectionName].Remove(dir.Property[collectionName][n--]);
+                                            Log("Removing value \"{0}\" from IIS metabase collection \"{1}\"", entryName, collectionName);
                                         }
 
                                         found = true;
@@ -232,9 +232,9 @@ namespace EPiServer.Install.Win32SystemSetup
                                 // remove on an entry that is not present does nothing.
                                 if (!found && coll.LocalName != "remove")
                                 {
-                                    string t2 = coll_value + "," + coll.Attributes["value"].Value;
-                                    Log("Adding value \"{0}\" to IIS metabase collection \"{1}\"", t2, coll_2);
-                                    dir.Property[coll_2].Add(t2);
+                                    string newEntry = entryName + "," + coll.Attributes["value"].Value;
+                                    Log("Adding value \"{0}\" to IIS metabase collection \"{1}\"", newEntry, collectionName);
+                                    dir.Property[collectionName].Add(newEntry);
                                 }
                             }
                         }
@@ -280,7 +280,7 @@ namespace EPiServer.Install.Win32SystemSetup
                 {
                     // An unknown account is logged and skipped, so the other entries in the ACL
                     // still apply.
-                    s = new Sid((string)node.Attributes["name"].Value);
+                    s = new Sid(node.Attributes["name"].Value);
                 }
                 catch
                 {
@@ -358,7 +358,6 @@ namespace EPiServer.Install.Win32SystemSetup
                 }
             }
             sd.Dispose();
-            	return;
         }
                 		
         private void ConfigureWebConfig(string path, XmlNode node)
