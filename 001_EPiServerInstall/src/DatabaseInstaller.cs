@@ -67,10 +67,10 @@ namespace EPiServer.Install
 			command.CommandTimeout = 300;
 			try
 			{
-				string cr;
-				while( (cr=sqlReader.ReadSql()) != null )
+				string batch;
+				while( (batch=sqlReader.ReadSql()) != null )
 				{
-					command.CommandText = cr;
+					command.CommandText = batch;
 					nrOfCommands ++;
 					try
 					{
@@ -88,7 +88,7 @@ namespace EPiServer.Install
 						else if (! command.Connection.ServerVersion.StartsWith("07."))
 							throw e;
 						// ignore error from bug in SQL Server convert when used in group by (SQL 2000 technet article Q231136)
-						this.Context.LogMessage("Ignoring error for "+cr.Substring(0,cr.IndexOfAny(new char[]{'\n','\r'}))+", assuming SQL Server 2000 specific code");
+						this.Context.LogMessage("Ignoring error for "+batch.Substring(0,batch.IndexOfAny(new char[]{'\n','\r'}))+", assuming SQL Server 2000 specific code");
 					}
 				}
 			}
@@ -148,14 +148,14 @@ namespace EPiServer.Install
 			bool reading = false;
 			try
 			{
-				string cr;
-				while( (cr=sqlReader.ReadLine()) != null )
+				string line;
+				while( (line=sqlReader.ReadLine()) != null )
 				{
 					// The XML header is the first run of lines starting with "---"; reading stops
 					// at the first line after it that lacks the prefix.
-					if( string.Compare( cr, 0, "---", 0, 3 ) == 0 )
+					if( string.Compare( line, 0, "---", 0, 3 ) == 0 )
 					{
-						bxml.Append( cr.Substring(3) );
+						bxml.Append( line.Substring(3) );
 						bxml.Append( '\n' );
 						reading = true;
 					}

@@ -53,10 +53,10 @@ namespace EPiServer.Install
 			command.CommandTimeout = 300;
 			try
 			{
-				string cr;
-				while( (cr=sqlReader.ReadSql()) != null )
+				string batch;
+				while( (batch=sqlReader.ReadSql()) != null )
 				{
-					command.CommandText = cr;
+					command.CommandText = batch;
 					nrOfCommands ++;
 					try
 					{
@@ -73,7 +73,7 @@ namespace EPiServer.Install
 						else if (! command.Connection.ServerVersion.StartsWith("07."))
 							throw e;
 						// ignore error from bug in SQL Server convert when used in group by (SQL 2000 technet article Q231136)
-						this.Context.LogMessage("Ignoring error for "+cr.Substring(0,cr.IndexOfAny(new char[]{'\n','\r'}))+", assuming SQL Server 2000 specific code");
+						this.Context.LogMessage("Ignoring error for "+batch.Substring(0,batch.IndexOfAny(new char[]{'\n','\r'}))+", assuming SQL Server 2000 specific code");
 					}
 				}
 			}
@@ -232,9 +232,9 @@ namespace EPiServer.Install
 				if( virtualDirs == null )
 					continue;
 
-				foreach( ElektroPost.Win32.Metabase.IIsWebVirtualDir dirs in virtualDirs )
+				foreach( ElektroPost.Win32.Metabase.IIsWebVirtualDir virtualDir in virtualDirs )
 				{
-					path = dirs.Path;
+					path = virtualDir.Path;
 					if( path == null )
 						continue;
 					while( path.EndsWith("\\") )
@@ -250,11 +250,11 @@ namespace EPiServer.Install
 							// The virtual directory's original Path, including any trailing
 							// backslash, is passed on; only the duplicate check uses the trimmed
 							// form.
-							UpdateLeeLooList( web.Instance, "ROOT/"+dirs.Name, dirs.Path, instances );
+							UpdateLeeLooList( web.Instance, "ROOT/"+virtualDir.Name, virtualDir.Path, instances );
 						}
 						catch( CryptographicException )
 						{
-							encryptionErrorSites += "\n\t" + dirs.Path;
+							encryptionErrorSites += "\n\t" + virtualDir.Path;
 						}
 					}
 				}

@@ -265,13 +265,13 @@ namespace EPiServer.Install.Win32SystemSetup
             string fullPath = Directory.Exists(path) ? path : Path.Combine(_destinationDir, path);
 
             SecurityDescriptor sd = SecurityDescriptor.GetFileSecurity(fullPath);
-            Dacl d = sd.Dacl;
+            Dacl dacl = sd.Dacl;
             foreach (XmlNode node in aclNode.ChildNodes)
             {
                 if (node.NodeType != XmlNodeType.Element)
                     continue;
 
-                Sid s;
+                Sid sid;
                 // This is a sentinel. Every branch below either assigns a real access value or
                 // throws before it is used.
                 AccessType access = (AccessType)int.MinValue;
@@ -280,7 +280,7 @@ namespace EPiServer.Install.Win32SystemSetup
                 {
                     // An unknown account is logged and skipped, so the other entries in the ACL
                     // still apply.
-                    s = new Sid(node.Attributes["name"].Value);
+                    sid = new Sid(node.Attributes["name"].Value);
                 }
                 catch
                 {
@@ -289,16 +289,16 @@ namespace EPiServer.Install.Win32SystemSetup
                 }
                 // Does the Dacl already contain this Sid?
                 bool found = false;
-                for (int n = 0; n < d.AceCount; n++)
+                for (int n = 0; n < dacl.AceCount; n++)
                 {
-                    if (d.GetAce(n).Sid == s)
+                    if (dacl.GetAce(n).Sid == sid)
                     {
                         // For set or remove, all existing ACEs for the account are removed before
                         // the new one is added. An add keeps any existing ACE.
                         if (node.LocalName != "add")
                         {
                             // We are setting a new value
-                            d.RemoveAces(s);
+                            dacl.RemoveAces(sid);
                         }
                         found = true;
                         break;
@@ -317,26 +317,26 @@ namespace EPiServer.Install.Win32SystemSetup
                     // above.
                     if (node.LocalName == "set" || node.LocalName == "add")
                     {
-                        string node_access = node.Attributes["value"].Value.ToLower();
-                        if (node_access == "read")
+                        string accessName = node.Attributes["value"].Value.ToLower();
+                        if (accessName == "read")
                         {
                             access = AccessType.R | AccessType.ReadExecute;
                             Log("Setting NTFS access rights Read for \"{0}\"", node.Attributes["name"].Value);
                         }
                         else
-                            if (node_access == "write")
+                            if (accessName == "write")
                             {
                                 access = AccessType.W;
                                 Log("Setting NTFS access rights Write for \"{0}\"", node.Attributes["name"].Value);
                             }
                             else
-                                if (node_access == "change")
+                                if (accessName == "change")
                                 {
                                     access = (AccessType.ReadExecute | AccessType.W | AccessType.Modify);
                                     Log("Setting NTFS access rights Change for \"{0}\"", node.Attributes["name"].Value);
                                 }
                                 else
-                                    if (node_access == "all")
+                                    if (accessName == "all")
                                     {
                                         access = AccessType.Full;
                                         Log("Setting NTFS access rights All for \"{0}\"", node.Attributes["name"].Value);
@@ -348,10 +348,10 @@ namespace EPiServer.Install.Win32SystemSetup
                                     }
 
                         // Inheritance is set for both files and subfolders.
-                        AceAccessAllowed ace = new AceAccessAllowed(s, access, AceFlags.ObjectInherit | AceFlags.ContainerInherit);
-                        d.AddAce(ace);
+                        AceAccessAllowed ace = new AceAccessAllowed(sid, access, AceFlags.ObjectInherit | AceFlags.ContainerInherit);
+                        dacl.AddAce(ace);
                     }
-                    sd.SetDacl(d);
+                    sd.SetDacl(dacl);
                     // ProtectedDACL stops permissions from being inherited from the parent folder.
                     // The descriptor is written after each element is processed.
                     sd.SetNamedSecurityInfo(fullPath, SE_OBJECT_TYPE.FileObject, SECURITY_INFORMATION.ProtectedDACL | SECURITY_INFORMATION.Dacl);
