@@ -264,7 +264,8 @@ namespace EPiServer.Install.Win32SystemSetup
             // relative to the destination folder.
             string fullPath = Directory.Exists(path) ? path : Path.Combine(_destinationDir, path);
 
-            SecurityDescriptor sd = SecurityDescriptor.GetFileSecurity(fullPath);
+            // Disposed when the method ends, on every path, once all elements are written.
+            using SecurityDescriptor sd = SecurityDescriptor.GetFileSecurity(fullPath);
             Dacl dacl = sd.Dacl;
             foreach (XmlNode node in aclNode.ChildNodes)
             {
@@ -342,10 +343,7 @@ namespace EPiServer.Install.Win32SystemSetup
                                         Log("Setting NTFS access rights All for \"{0}\"", node.Attributes["name"].Value);
                                     }
                                     else
-                                    {
-                                        sd.Dispose();
                                         throw new Exception("Unknown access " + node.Attributes["value"].Value);
-                                    }
 
                         // Inheritance is set for both files and subfolders.
                         AceAccessAllowed ace = new AceAccessAllowed(sid, access, AceFlags.ObjectInherit | AceFlags.ContainerInherit);
@@ -357,7 +355,6 @@ namespace EPiServer.Install.Win32SystemSetup
                     sd.SetNamedSecurityInfo(fullPath, SE_OBJECT_TYPE.FileObject, SECURITY_INFORMATION.ProtectedDACL | SECURITY_INFORMATION.Dacl);
                 }
             }
-            sd.Dispose();
         }
                 		
         private void ConfigureWebConfig(string path, XmlNode node)
