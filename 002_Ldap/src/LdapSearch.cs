@@ -172,9 +172,7 @@ namespace Ldap
 			// This clears the cached entry and any unfinished attribute walk, so the indexer,
 			// DistinguishedName and ReadAttributeName reflect only the entry read now.
 			this._managedEntry = null;
-			if( this._berptr != IntPtr.Zero )
-				LdapAPI.ber_free( this._berptr, 0 );
-			this._berptr = IntPtr.Zero;
+			FreeAttributeWalk();
 			this._newAttribResult = true;
 			if( this._newResult )
 			{
@@ -258,11 +256,19 @@ namespace Ldap
 		/// </summary>
 		void FreeResult()
 		{
+			FreeAttributeWalk();
+			this._conn.MessageFree( this._res );
+			this._res = IntPtr.Zero;
+		}
+		
+		/// <summary>
+		/// helper function to free an attribute walk that has not reached its end.
+		/// </summary>
+		void FreeAttributeWalk()
+		{
 			if( this._berptr != IntPtr.Zero ) 
 				LdapAPI.ber_free( this._berptr, 0 );
 			this._berptr = IntPtr.Zero;
-			this._conn.MessageFree( this._res );
-			this._res = IntPtr.Zero;
 		}
 		
 		#endregion
